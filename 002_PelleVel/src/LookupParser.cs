@@ -118,7 +118,7 @@ namespace PelleVel
                     // Write description.
                     if (i - 16 < desc.Length)
                     {
-                        bw.Write(desc[i - 16]);
+                        bw.Write((byte)desc[i - 16]);
                     }
                     else if (i - 16 == desc.Length)
                     {

@@ -16,15 +16,5 @@ namespace PelleVel
 
         [Option('c', "commport", Required = true, HelpText = "Comm Port to use for update (eg. COM7)")]
         public string CommPortNumber { get; set; }
-
-        /// <summary>
-        /// Used by the Command Line Parser Library to print usage when parsing fails.
-        /// </summary>
-        [HelpOption]
-        public string GetUsage()
-        {
-            return HelpText.AutoBuild(this,
-            (HelpText current) =>  { HelpText.DefaultParsingErrorsHandler(this, current); });
-        }
     }
 }

@@ -73,7 +73,7 @@ namespace PelleVel
             // Port settings are 115200 baud, 8 data bits, no parity, 1 stop bit, no handshake.
             serialPort.WriteTimeout = 50000;
 
-            if (!CommandLine.Parser.Default.ParseArguments(args, options))
+            if (CommandLine.Parser.Default.ParseArguments<Options>(args).WithParsed(parsed => options = parsed).Tag != ParserResultType.Parsed)
             {
                 Shutdown(1);
             }
@@ -214,10 +214,10 @@ namespace PelleVel
                             if (fileData.Length > 0)
                             {
                                 valsanoFWUpdateProtocol.SendCommand(ValsanoFWUpdateProtocol.Cmd.CMD_APP_DATA_PACKET, new MemoryStream(fileData));
-                                // When at most one byte remains after this packet, the next reply
-                                // is read as the final reply. The loop then ends without sending
-                                // another packet.
-                                if (firmwareFile.BaseStream.Length <= firmwareFile.BaseStream.Position + 1)
+                                // When no byte remains after this packet, the next reply is read
+                                // as the final reply. The loop then ends without sending another
+                                // packet.
+                                if (firmwareFile.BaseStream.Length <= firmwareFile.BaseStream.Position)
                                 {
                                     state = FWUPState.FWUP_UPLOAD_DONE_RESP;
                                 }
