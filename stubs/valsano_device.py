@@ -4,7 +4,9 @@ PelleVel's -c takes) is the first line printed. Text commands end with "\\r" and
 come. After "rst" and then "F" or "L" it answers 0x0C 0x00 0x1B and takes data frames (0x0C, index,
 length, data, CRC-16/CCITT, 0x1B, fields high byte first), answering each with 0x0C 0x00 0x1B, or
 0x0C 0x80 0x1B when the CRC is wrong or the index does not count up from 0. The data of good frames
-is appended to the --image file. It runs until it is stopped."""
+is appended to the --image file. Any other text command is answered with each line of the --log
+file, ended with "\\r". Where MONO_REGISTRY_PATH is set, it writes its port into Mono's registry
+under FTDIBUS, as the FTDI driver would. It runs until it is stopped."""
 import argparse
 import os
 import sys
@@ -24,11 +26,19 @@ def crc16_ccitt(data, crc=0xFFFF):
 def main():
     parser = argparse.ArgumentParser()
     parser.add_argument("--image", default="image.bin", help="file that the received data is appended to")
+    parser.add_argument("--log", help="file whose lines answer any other text command")
     args = parser.parse_args()
 
     master, slave = os.openpty()
     tty.setraw(slave)
-    print(os.ttyname(slave), flush=True)
+    port = os.ttyname(slave)
+    if os.environ.get("MONO_REGISTRY_PATH"):
+        key = os.path.join(os.environ["MONO_REGISTRY_PATH"], "LocalMachine", "system", "currentcontrolset", "enum",
+                           "ftdibus", "valsano", "0000", "device parameters")
+        os.makedirs(key, exist_ok=True)
+        with open(os.path.join(key, "values.xml"), "w") as values:
+            values.write('<values><value name="PortName" type="string">%s</value></values>' % port)
+    print(port, flush=True)
 
     buf = b""
     reset = False
@@ -61,6 +71,10 @@ def main():
                 elif reset and command in ("F", "L"):
                     reset, receiving, index = False, True, 0
                     os.write(master, bytes([START, 0x00, END]))
+                elif args.log:
+                    with open(args.log, "rb") as log:
+                        for reply in log.read().splitlines():
+                            os.write(master, reply + b"\r")
             else:
                 break
 

@@ -14,6 +14,11 @@ namespace Tests
     {
         static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelleVel.exe");
 
+        static Tuple<int, string> RunPelleVel(string arguments, string tempDir)
+        {
+            return Stubs.Run("mono", "\"" + Exe + "\" " + arguments, tempDir);
+        }
+
         [Fact]
         public void BinFirmwareIsSentWhole()
         {
@@ -24,7 +29,7 @@ namespace Tests
 
             using (var device = new Device(dir))
             {
-                var result = Stubs.Run(Exe, "-f \"" + Path.Combine(dir, "fw.bin") + "\" -c " + device.Port, dir);
+                var result = RunPelleVel("-f \"" + Path.Combine(dir, "fw.bin") + "\" -c " + device.Port, dir);
 
                 Assert.Equal(0, result.Item1);
                 Assert.Contains("ValsaNo detected. Updating Firmware. Please wait...", result.Item2);
@@ -41,7 +46,7 @@ namespace Tests
 
             using (var device = new Device(dir))
             {
-                var result = Stubs.Run(Exe, "-f \"" + Path.Combine(dir, "fw.hex") + "\" -c " + device.Port, dir);
+                var result = RunPelleVel("-f \"" + Path.Combine(dir, "fw.hex") + "\" -c " + device.Port, dir);
 
                 Assert.Contains("Intel hex file detected. Converting Firmware...", result.Item2);
                 Assert.Contains("Conversion Succeded", result.Item2);
@@ -63,7 +68,7 @@ namespace Tests
 
             using (var device = new Device(dir))
             {
-                var result = Stubs.Run(Exe, "-f \"" + Path.Combine(dir, "table.csv") + "\" -l L -c " + device.Port, dir);
+                var result = RunPelleVel("-f \"" + Path.Combine(dir, "table.csv") + "\" -l L -c " + device.Port, dir);
 
                 Assert.Contains("Lookup table specified. Converting file...", result.Item2);
                 Assert.Contains("Update Succeeded.", result.Item2);
@@ -88,7 +93,7 @@ namespace Tests
         [InlineData("-f fw.bin", "Required option 'c, commport' is missing.")]
         public void MissingOptionPrintsUsageAndExitsWithOne(string arguments, string error)
         {
-            var result = Stubs.Run(Exe, arguments, Stubs.NewTempDir());
+            var result = RunPelleVel(arguments, Stubs.NewTempDir());
 
             Assert.Equal(1, result.Item1);
             Assert.Contains(error, result.Item2);
@@ -104,15 +109,15 @@ namespace Tests
 
             using (var device = new Device(dir))
             {
-                var location = Stubs.Run(Exe, "-f \"" + firmware + "\" -l X -c " + device.Port, dir);
+                var location = RunPelleVel("-f \"" + firmware + "\" -l X -c " + device.Port, dir);
                 Assert.Contains("Error: Invalid -l switch.", location.Item2);
                 Assert.DoesNotContain("Update Succeeded.", location.Item2);
 
-                var port = Stubs.Run(Exe, "-f \"" + firmware + "\" -c /dev/no-such-port", dir);
+                var port = RunPelleVel("-f \"" + firmware + "\" -c /dev/no-such-port", dir);
                 Assert.Equal(1, port.Item1);
                 Assert.Contains("Invalid Comm Port", port.Item2);
 
-                var file = Stubs.Run(Exe, "-f \"" + Path.Combine(dir, "none.bin") + "\" -c " + device.Port, dir);
+                var file = RunPelleVel("-f \"" + Path.Combine(dir, "none.bin") + "\" -c " + device.Port, dir);
                 Assert.Equal(1, file.Item1);
                 Assert.Contains("Firmware File Not Found", file.Item2);
                 Assert.False(File.Exists(device.Image));
@@ -128,7 +133,7 @@ namespace Tests
             using (var pty = new Pty())
             {
                 var watch = Stopwatch.StartNew();
-                var result = Stubs.Run(Exe, "-f \"" + Path.Combine(dir, "fw.bin") + "\" -c " + pty.Port, dir);
+                var result = RunPelleVel("-f \"" + Path.Combine(dir, "fw.bin") + "\" -c " + pty.Port, dir);
 
                 Assert.Contains("No Response Detected. Is the device on?", result.Item2);
                 Assert.InRange(watch.Elapsed.TotalSeconds, 3.5, 10);

@@ -18,7 +18,7 @@ namespace _2000118_ValsaNoPC
         const string REGISTRY_SUBKEY_FTDIBUS = "SYSTEM\\CurrentControlSet\\Enum\\FTDIBUS";
         const string REGISTRY_SUBKEY_PARAMS = "\\0000\\Device Parameters";
         const string REGISTRY_VALUE_PORTNAME = "PortName";
-        const int BAUD_RATE_VALSANO = 115000;
+        const int BAUD_RATE_VALSANO = 115200;
 
         protected SerialPort _comPort;
         protected StringBuilder _strRxBuffer = new StringBuilder();  // Received data with no checking 

@@ -268,9 +268,8 @@ namespace _2000118_ValsaNoPC
                                     }
                                     
                                     // Force creation of lap
-                                    if (iPreviousLap <= 0)
+                                    if (iPreviousLap < 0)
                                     {
-                                        // Also reached when the previous lap number is 0 or below.
                                         // The lap then has zero elapsed time and the session start
                                         // moves to this record.
                                         dtLastRecord = dtInitial;
