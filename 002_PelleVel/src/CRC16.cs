@@ -6,7 +6,7 @@ namespace PelleVel
     {
         /// <summary>
         /// CRC-16/CCITT over all the stream's bytes: polynomial 0x1021, most significant bit first,
-        /// starting from seed, no final XOR. The same CRC that srec_cat stores in a converted image.
+        /// starting from seed, no final XOR.
         /// </summary>
         public static ushort CRC_CalcBuffer(MemoryStream data, ushort seed)
         {
