@@ -64,7 +64,7 @@ namespace Tests
         public void LookupTableIsLaidOutAsTheImage()
         {
             string dir = Stubs.NewTempDir();
-            File.WriteAllText(Path.Combine(dir, "table.csv"), "Name,Lut1\nignored\nDesc,Tempé\n1.5,2.25\n1,2\n3,4\n5,6\n");
+            File.WriteAllText(Path.Combine(dir, "table.csv"), "Name,Lut1\nignored\nDesc,Tempé\n1.5,2.25\n1,2\n3,4\n5,6\n\n7,8\n");
 
             using (var device = new Device(dir))
             {

@@ -85,6 +85,9 @@ namespace Tests
                     Thread.Sleep(10);
                     comm._comPort_DataReceived(null, null);
                 }
+                Assert.True(Stubs.IsOpenHere(device.Port));
+                comm.createPort(device.Port);
+                Assert.False(Stubs.IsOpenHere(device.Port));
                 comm.Close();
 
                 Assert.True(comm.bDataReady);

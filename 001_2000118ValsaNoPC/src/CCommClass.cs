@@ -55,19 +55,24 @@ namespace _2000118_ValsaNoPC
             get
             {
                 string strRxData = "";
-                try
+                // The receive handler takes the same lock, so no byte arrives between the copy and
+                // the clear.
+                lock (_strRxBuffer)
                 {
-                    strRxData = _strRxBuffer.ToString();
+                    try
+                    {
+                        strRxData = _strRxBuffer.ToString();
+                    }
+                    catch
+                    {
+                        strRxData = "";
+                    }
+                    // Reading also resets bDataReady, so a second read returns an empty string until
+                    // more bytes arrive.
+                    _bDataReady = false;
+                    _strRxBuffer.Length = 0;
+                    _strRxBuffer.Clear();
                 }
-                catch
-                {
-                    strRxData = "";
-                }
-                // Reading also resets bDataReady, so a second read returns an empty string until
-                // more bytes arrive.
-                _bDataReady = false;
-                _strRxBuffer.Length = 0;
-                _strRxBuffer.Clear();
                 return strRxData;
             }
         }
@@ -111,11 +116,12 @@ namespace _2000118_ValsaNoPC
             createPort(strComPort, BAUD_RATE_VALSANO);
         }
         /// <summary>
-        /// Each call replaces _comPort with a new, unopened 8N1 port with no handshaking; reads
-        /// time out after 250 ms and writes after 50 ms.
+        /// Each call closes the current port and replaces _comPort with a new, unopened 8N1 port
+        /// with no handshaking; reads time out after 250 ms and writes after 50 ms.
         /// </summary>
         public void createPort(string strComPort, int iBaudRate)
         {
+            Close();
             _comPort = new SerialPort();
 
             _comPort.BaudRate = iBaudRate;
@@ -189,8 +195,10 @@ namespace _2000118_ValsaNoPC
                             _comPort.Close();
                             bPortFound = true;
                         }
+                        ParamsKey.Close();
                     }
                 }
+                ThisKey.Close();
             }
 
             return bPortFound;
@@ -235,13 +243,16 @@ namespace _2000118_ValsaNoPC
             {
                 char c = (char)_comPort.ReadByte();
 
-                if (c == '\r')  // end of message
+                lock (_strRxBuffer)
                 {
-                    _bDataReady = true;
-                }
-                if (c >= '\n')  // skip control characters below '\n'
-                {
-                    _strRxBuffer.Append(c);
+                    if (c == '\r')  // end of message
+                    {
+                        _bDataReady = true;
+                    }
+                    if (c >= '\n')  // skip control characters below '\n'
+                    {
+                        _strRxBuffer.Append(c);
+                    }
                 }
             }
         }

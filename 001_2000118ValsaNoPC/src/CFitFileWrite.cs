@@ -100,7 +100,7 @@ namespace _2000118_ValsaNoPC
             
             if (iCommaCt == (VALSANO_FIELD_CT -2) || iCommaCt == (VALSANO_FIELD_CT -1) )
             {
-                srcStr.Replace(" ", String.Empty); // strip blanks
+                srcStr = srcStr.Replace(" ", String.Empty); // strip blanks
                 string[] dataFields = srcStr.Split(new char[] { ',' });
                 try
                 {

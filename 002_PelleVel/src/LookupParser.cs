@@ -43,7 +43,8 @@ namespace PelleVel
 
             // Input layout: line 0 gives the name from its second field, line 1 is ignored, line 2
             // gives the description from its second field, line 3 holds the two correction
-            // factors, and every later line is a table row. Reading stops at end of file.
+            // factors, and every later line is a table row. Reading stops at a blank line or at end
+            // of file.
             for (int i = 0; running; i++)
             {
                 string line = tr.ReadLine();
@@ -69,7 +70,7 @@ namespace PelleVel
                             break;
 
                         default:
-                            var lineFloats = ParseLine(line);
+                            var lineFloats = String.IsNullOrWhiteSpace(line) ? new float[0] : ParseLine(line);
                             if (lineFloats.Length == 0)
                             {
                                 running = false;
@@ -84,6 +85,7 @@ namespace PelleVel
                     running = false;
                 }
             }
+            tr.Close();
 
             // The entry count is cast to 16 bits, so more than 65535 rows would wrap.
             entries = (ushort)parsedLine.Count;
