@@ -172,7 +172,7 @@ namespace PelleVel
                     // Write double wide flag.
                     bw.Write((byte)double_wide);
                 }
-                else if (i < 1024)
+                else if (i < headerSize)
                 {
                     // Padded Space
                     bw.Write((byte)0xFF);
@@ -180,9 +180,9 @@ namespace PelleVel
                 else
                 {
                     // Correctional Factor
-                    if (i < 2048)
+                    if (i < headerSize + tempTblSize)
                     {
-                        int j = i - 1024;
+                        int j = i - headerSize;
                         switch (j)
                         {
                             case 0:
@@ -215,12 +215,12 @@ namespace PelleVel
                                 break;
                         }
                     }
-                    else if (i < 2048 + parsedLine.Count * 8)
+                    else if (i < headerSize + tempTblSize + parsedLine.Count * 8)
                     {
                         // Selects the column. The first n floats are column 0 of every row, and
                         // the next n floats are column 1, so the data is column-major. For n = 3,
                         // column 0 is at 2048-2059 and column 1 at 2060-2071.
-                        int j = (i - 2048) / (parsedLine.Count * 4);
+                        int j = (i - headerSize - tempTblSize) / (parsedLine.Count * 4);
 
                         var tableData = BitConverter.GetBytes(parsedLine[entry][j]);
 
@@ -240,7 +240,7 @@ namespace PelleVel
                         // the 4 bytes just written.
                         i += 3;
                     }
-                    else if (i < 45056)
+                    else if (i < headerSize + tempTblSize + lutSize)
                     {
                         bw.Write((byte)0xFF);
                     }
