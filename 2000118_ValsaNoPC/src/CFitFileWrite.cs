@@ -72,8 +72,6 @@ namespace _2000118_ValsaNoPC
         {
             double dSec = 0.0;
             string dtStr = String.Format("{0}-{1} {2}", valsanoDate, DateTime.Now.Year, valsanoTime);
-            DateTime dtEpochUs = dtEPOCH; // Epoch for unix -- January 1, 1970
-
             DateTime dtNow = DateTime.Now;
 
             DateTime testDt = Convert.ToDateTime(dtStr, CULTURE_US);
@@ -83,7 +81,7 @@ namespace _2000118_ValsaNoPC
                 testDt = testDt.AddYears(-1);
             }
 
-            dSec = (testDt - dtEpochUs).TotalSeconds;
+            dSec = (testDt - dtEPOCH).TotalSeconds;
 
             return dSec;
         }
@@ -156,9 +154,8 @@ namespace _2000118_ValsaNoPC
 
             Dynastream.Fit.DateTime dtStartSession = new Dynastream.Fit.DateTime(0);
             Dynastream.Fit.DateTime dtLastRecord = new Dynastream.Fit.DateTime(0);
-            DateTime dtNowLocal = DateTime.UtcNow;
-            DateTime dtEpoch = dtEPOCH;
-            double dSec = (dtNowLocal - dtANT_EPOCH).TotalSeconds;
+            DateTime dtNowUtc = DateTime.UtcNow;
+            double dSec = (dtNowUtc - dtANT_EPOCH).TotalSeconds;
             FileIdMesg fileIdMesg;
             RecordMesg recordMesg;
             LapMesg lapMesg;
@@ -184,7 +181,7 @@ namespace _2000118_ValsaNoPC
             dtLastRecord = dtInitial;
 
             fileIdMesg.SetType(Dynastream.Fit.File.Activity);
-            fileIdMesg.SetManufacturer((ushort)VALSANO_MFG_ID);
+            fileIdMesg.SetManufacturer(VALSANO_MFG_ID);
             fileIdMesg.SetProduct((ushort)_DeviceInfo.Model);
             fileIdMesg.SetSerialNumber((ushort)_DeviceInfo.Sn);
             fileIdMesg.SetTimeCreated(dtInitial);
@@ -210,14 +207,14 @@ namespace _2000118_ValsaNoPC
                         {
                         if (ioError == false )
                         {
-                            DateTime dt = dtEpoch.AddSeconds(data.UtcSeconds);
+                            DateTime dt = dtEPOCH.AddSeconds(data.UtcSeconds);
                             DateTime localTime = dt.ToLocalTime();
                             lineInput = string.Format("{0}-{1},{2},{3},{4},{5},{6},{7}", localTime.Month, localTime.Day, localTime.TimeOfDay.ToString(), data.SmO2Lv.ToString(), data.SmO2Av.ToString(), data.Thb.ToString(CULTURE_US), data.Lap.ToString(), data.SessionCt.ToString());
                             writerDest.WriteLine(lineInput);
 
                             // Converts Unix seconds to FIT seconds counted from 1989-12-31. The
                             // offset is 631065600 s, so Unix time 631065700 becomes FIT time 100.
-                            dSec = data.UtcSeconds - (dtANT_EPOCH - dtEpoch).TotalSeconds;
+                            dSec = data.UtcSeconds - (dtANT_EPOCH - dtEPOCH).TotalSeconds;
 
                             // iPreviousSession starts at -1, so the first valid line opens the
                             // first FIT file unless its own session count is -1.
@@ -230,8 +227,7 @@ namespace _2000118_ValsaNoPC
                                                     
                                     sessionCounter++;
                                     iPreviousSession = data.SessionCt;
-                                lineInput = _StrFitFileName + "_" + sessionCounter.ToString() + ".fit";
-                                createOpenNewFitObject(lineInput, ref fitDest, ref encodeDest);
+                                createOpenNewFitObject(_StrFitFileName + "_" + sessionCounter.ToString() + ".fit", ref fitDest, ref encodeDest);
                                     dtInitial = new Dynastream.Fit.DateTime((uint)dSec);
                                 dtLastRecord = dtInitial;
                                 dtStartSession = dtInitial;
@@ -285,7 +281,7 @@ namespace _2000118_ValsaNoPC
                                     tsDiff = dtInitial.GetTimeStamp() - dtLastRecord.GetTimeStamp();
                                     try
                                     {
-                                        lapMesg.SetTotalElapsedTime((float)tsDiff);
+                                        lapMesg.SetTotalElapsedTime(tsDiff);
                                     }
                                     catch
                                     {
@@ -301,7 +297,7 @@ namespace _2000118_ValsaNoPC
                                 recordMesg.SetTimestamp(dtInitial);
                                 // The FIT record carries the SmO2 average; the level appears only
                                 // in the CSV.
-                                recordMesg.SetSaturatedHemoglobinPercent((float)data.SmO2Av);
+                                recordMesg.SetSaturatedHemoglobinPercent(data.SmO2Av);
                                 recordMesg.SetTotalHemoglobinConc((float)data.Thb);
                                 encodeDest.Write(recordMesg);
                             }
@@ -336,11 +332,11 @@ namespace _2000118_ValsaNoPC
                 sessionMesg.SetTimestamp(dyDt);
                 sessionMesg.SetStartTime(dyStartTime);
                 tsDiff = dyDt.GetTimeStamp() - dyStartTime.GetTimeStamp();
-                sessionMesg.SetTotalElapsedTime((float)tsDiff);
+                sessionMesg.SetTotalElapsedTime(tsDiff);
                 encodeDest.Write(sessionMesg);
 
                 activityMesg.SetTimestamp(dyDt);
-                activityMesg.SetNumSessions((ushort)1);
+                activityMesg.SetNumSessions(1);
                 activityMesg.SetEvent(Event.Activity);
                 activityMesg.SetEventType(EventType.Stop);
                 encodeDest.Write(activityMesg);
@@ -367,7 +363,7 @@ namespace _2000118_ValsaNoPC
             Dynastream.Fit.DateTime dyTime = new Dynastream.Fit.DateTime((uint)dtSec);
 
             fileIdMesg.SetType(Dynastream.Fit.File.Activity);
-            fileIdMesg.SetManufacturer((ushort)VALSANO_MFG_ID);
+            fileIdMesg.SetManufacturer(VALSANO_MFG_ID);
             fileIdMesg.SetProduct((ushort)_DeviceInfo.Model);
             fileIdMesg.SetSerialNumber((ushort)_DeviceInfo.Sn);
             fileIdMesg.SetTimeCreated(dyTime);
